@@ -2,10 +2,7 @@
  * Starts the WPF app with MainWindow.
  */
 using System;
-using System.IO.Compression;
 using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
 
 namespace QuareDex.RigBackup {
   public class App : Application {
