@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;
@@ -102,7 +101,7 @@ namespace QuareDex.RigBackup
             LoadSettings();
             // Items with DefaultOn false start unticked unless a "+id" entry shows the user ticked
             // them, e.g. with settings "off=+simhubdash" that item stays ticked.
-            foreach (var w in items) if (!w.DefaultOn && !off.Contains("+" + w.Id)) off.Add(w.Id);
+            foreach (var it in items) if (!it.DefaultOn && !off.Contains("+" + it.Id)) off.Add(it.Id);
             try
             {
                 // A missing resource returns null and leaves the default icon; any failure while
@@ -137,17 +136,17 @@ namespace QuareDex.RigBackup
 
             var header = new StackPanel { Margin = new Thickness(0, 0, 0, 10) };
             var top = new DockPanel();
-            var right = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            var headerButtons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
             var discord = Btn("Join the VALSARIX Discord", delegate { Open(DiscordUrl); });
             discord.Background = B("#5865F2"); discord.BorderBrush = B("#7983F5"); discord.FontWeight = FontWeights.SemiBold;
             discord.ToolTip = "Help, updates, new tools and dashes – " + DiscordUrl;
-            right.Children.Add(discord);
+            headerButtons.Children.Add(discord);
             // The snapshot folder is created first so that opening it works before the first
             // backup exists.
-            right.Children.Add(Btn("Open backup folder", delegate { Directory.CreateDirectory(Store.SnapFolder); Open(Store.SnapFolder); }));
-            right.Children.Add(Btn("Check for updates", async delegate { await updateBanner.CheckAsync(true); }));
-            DockPanel.SetDock(right, Dock.Right);
-            top.Children.Add(right);
+            headerButtons.Children.Add(Btn("Open backup folder", delegate { Directory.CreateDirectory(Store.SnapFolder); Open(Store.SnapFolder); }));
+            headerButtons.Children.Add(Btn("Check for updates", async delegate { await updateBanner.CheckAsync(true); }));
+            DockPanel.SetDock(headerButtons, Dock.Right);
+            top.Children.Add(headerButtons);
             top.Children.Add(new TextBlock { Text = "Rig Backup  " + Version + "  ·  by VALSARIX", FontSize = 20, FontWeight = FontWeights.Bold });
             header.Children.Add(top);
             header.Children.Add(new TextBlock
@@ -226,12 +225,12 @@ namespace QuareDex.RigBackup
             body.Children.Add(leftBox);
 
             // ----- right: existing backups -----
-            var right2 = new DockPanel();
+            var right = new DockPanel();
             var rh = new StackPanel();
             rh.Children.Add(H("Your backups"));
             rh.Children.Add(P("Pick one and click Restore – you'll see exactly what changes before anything is written. Backups are zip files in Documents\\QuareDex Rig Backup.", Dim));
             DockPanel.SetDock(rh, Dock.Top);
-            right2.Children.Add(rh);
+            right.Children.Add(rh);
             var rfoot = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
             Button restoreBtn = Btn("Restore…", delegate { StartRestore(); });
             restoreBtn.Margin = new Thickness(0); restoreBtn.FontWeight = FontWeights.SemiBold;
@@ -242,13 +241,13 @@ namespace QuareDex.RigBackup
             }));
             rfoot.Children.Add(Btn("Delete", async delegate { await DeleteSnap(); }));
             DockPanel.SetDock(rfoot, Dock.Bottom);
-            right2.Children.Add(rfoot);
+            right.Children.Add(rfoot);
             snapList = new ListBox { Background = B("#151515"), Foreground = Brushes.White, BorderBrush = B("#3A3A3A"), Margin = new Thickness(0, 6, 0, 0) };
             // Double-click takes the same path as the Restore button, including its busy and
             // no-selection checks.
             snapList.MouseDoubleClick += delegate { StartRestore(); };
-            right2.Children.Add(snapList);
-            var rightBox = CardBox(right2);
+            right.Children.Add(snapList);
+            var rightBox = CardBox(right);
             Grid.SetColumn(rightBox, 2);
             body.Children.Add(rightBox);
 
@@ -313,8 +312,7 @@ namespace QuareDex.RigBackup
                 box.Children.Add(new TextBlock { Text = s.Created.ToString("ddd MMM d yyyy, HH:mm") + (s.Auto ? "   (auto)" : "") + "   ·   " + Size(s.Bytes), FontWeight = FontWeights.SemiBold });
                 if (s.Note != "") box.Children.Add(new TextBlock { Text = s.Note, Foreground = Warn, TextWrapping = TextWrapping.Wrap });
                 box.Children.Add(new TextBlock { Text = string.Join(", ", names), Foreground = Dim, TextWrapping = TextWrapping.Wrap, FontSize = 12 });
-                var li = new ListBoxItem { Content = box, Tag = s };
-                snapList.Items.Add(li);
+                snapList.Items.Add(new ListBoxItem { Content = box, Tag = s });
             }
             // The placeholder is disabled and has no Tag, so Selected returns null while it is
             // shown.
@@ -356,7 +354,6 @@ namespace QuareDex.RigBackup
             // written into them below.
             RenderItems();
 
-            bool admin = IsAdmin();
             // Collects found items with at least one root under either Program Files folder,
             // compared case-insensitively by prefix.
             var machine = items.Where(delegate (Item i)
@@ -369,7 +366,7 @@ namespace QuareDex.RigBackup
             }).ToList();
             // The notice appears only for a non-admin process with such items; otherwise the bar
             // is emptied.
-            if (!admin && machine.Count > 0)
+            if (!IsAdmin() && machine.Count > 0)
             {
                 adminBar.Inlines.Clear();
                 adminBar.Inlines.Add(new System.Windows.Documents.Run(string.Join(", ", machine.Select(Short)) + " live in Program Files – backing up works, but restoring them needs administrator. "));
