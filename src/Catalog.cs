@@ -44,16 +44,16 @@ namespace QuareDex.RigBackup
         public static List<Item> Build()
         {
             var steam = SteamGameDirs();
-            // g returns "" for a folder name missing from the Steam map; the lookup ignores case
-            // because SteamGameDirs builds its dictionary with OrdinalIgnoreCase.
-            Func<string, string> g = n => steam.TryGetValue(n, out var p) ? p : "";
+            // steamDir returns "" for a folder name missing from the Steam map; the lookup ignores
+            // case because SteamGameDirs builds its dictionary with OrdinalIgnoreCase.
+            Func<string, string> steamDir = n => steam.TryGetValue(n, out var p) ? p : "";
             var items = new List<Item>();
 
             items.Add(new Item { Id = "iracing", Name = "iRacing", Group = "Sims", CanFixDevices = true,
                 Processes = new[] { "iRacingSim64DX11", "iRacingUI" },
                 Roots = { new Root { Path = Path.Combine(Docs, "iRacing"), Files = new[] { "*.ini" }, Dirs = new[] { "profiles", "setups", "cameras" }, SkipDirs = Junk } } });
 
-            string lmu = g("Le Mans Ultimate");
+            string lmu = steamDir("Le Mans Ultimate");
             // The Path.Combine is guarded because combining "" with "UserData" would give the
             // relative path UserData, which resolves against the current directory instead of
             // staying empty.
@@ -72,7 +72,7 @@ namespace QuareDex.RigBackup
                 Processes = new[] { "AMS2AVX", "AMS2" },
                 Roots = { new Root { Path = Path.Combine(Docs, "Automobilista 2"), Files = new[] { "*.txt", "*.xml" }, Dirs = new[] { "savegame" }, SkipDirs = Junk } } });
 
-            string rf = g("rFactor 2");
+            string rf = steamDir("rFactor 2");
             items.Add(new Item { Id = "rf2", Name = "rFactor 2", Group = "Sims", Processes = new[] { "rFactor2" },
                 Roots = { new Root { Path = rf == "" ? "" : Path.Combine(rf, "UserData"), Files = new[] { "*.ini", "*.json" }, Dirs = new[] { "player", "Controller" }, SkipDirs = Junk } } });
 
