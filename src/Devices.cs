@@ -229,10 +229,8 @@ namespace QuareDex.RigBackup {
         });
       }
       if (n > 0) {
-        var outBytes = new UTF8Encoding(false).GetBytes(text);
         // GetPreamble is empty when the original had no BOM, so the file keeps its original form.
-        byte[] final = utf8.GetPreamble().Concat(outBytes).ToArray();
-        File.WriteAllBytes(path, final);
+        File.WriteAllBytes(path, utf8.GetPreamble().Concat(new UTF8Encoding(false).GetBytes(text)).ToArray());
       }
       return n;
     }
